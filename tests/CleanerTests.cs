@@ -23,8 +23,16 @@ public class CleanerTests : IDisposable
     /// </summary>
     static void ListAs(string parentKey, string name, bool listedOnly = false)
     {
-        string parent = Path.Combine("/etc/mono/registry/LocalMachine", parentKey.Replace('\\', '/').ToLower());
+        string parent = RegistryFolder(parentKey);
         Sh(listedOnly ? "mkdir -p '" + parent + name + "/4.0'" : "ln -sfn '" + name.ToLower() + "' '" + parent + name + "'");
+    }
+
+    /// <summary>
+    /// The folder in which Mono keeps an HKLM key.
+    /// </summary>
+    static string RegistryFolder(string key)
+    {
+        return "/etc/mono/registry/LocalMachine/" + key.Replace('\\', '/').ToLower();
     }
 
     static void Sh(string command)
@@ -72,7 +80,7 @@ public class CleanerTests : IDisposable
         Assert.Equal("1", settings.GetValue("Reboot"));
         Assert.Equal(1, Registry.LocalMachine.OpenSubKey(Drivers + @"CP210x VCP\6.1").GetValue("QuietUninstallMode"));
         Assert.Equal(new[] { "cp210x vcp", "USBXpress" }, Registry.LocalMachine.OpenSubKey(Drivers).GetSubKeyNames());
-        Assert.False(File.Exists("/etc/mono/registry/LocalMachine/" + Drivers.Replace('\\', '/').ToLower() + "USBXpress/4.0/values.xml"));
+        Assert.False(File.Exists(RegistryFolder(Drivers) + "USBXpress/4.0/values.xml"));
         Assert.Equal(new[] { "slab.sh /S /remove", "SLABUninstall.exe -quiet" }, File.ReadAllLines(Path.Combine(_dir, "ran")));
     }
 
@@ -100,8 +108,8 @@ public class CleanerTests : IDisposable
 
     public void Dispose()
     {
-        Sh("cd /etc/mono/registry/LocalMachine/software && rm -rf 'microsoft/windows/currentversion/uninstall/SLABCOMM 1' " +
-            "'wow6432node/microsoft/windows/currentversion/uninstall/BranoRen GT3X Bridge Controller' '" + Drivers.Replace('\\', '/').ToLower().Substring(9) + "USBXpress'");
+        Sh("rm -rf '" + RegistryFolder(Uninstall) + "SLABCOMM 1' '" + RegistryFolder(Uninstall32) + "BranoRen GT3X Bridge Controller' '" +
+            RegistryFolder(Drivers) + "USBXpress'");
         foreach (string key in new[] { Uninstall + "SLABCOMM 1", Uninstall32 + "BranoRen GT3X Bridge Controller", Uninstall + "Other Program", @"SOFTWARE\Silicon Laboratories, Inc.", SerialComm })
         {
             Registry.LocalMachine.DeleteSubKeyTree(key, false);

@@ -10,7 +10,6 @@ namespace HIDXpress
     public sealed class FileIO
     {
         public const int WAIT_OBJECT_0 = 0;
-        public const int WAIT_TIMEOUT = 0x102;
         public const int ERROR_IO_PENDING = 997;
 
         [DllImport("kernel32.dll", CharSet = CharSet.Auto, SetLastError = true)]
