@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using HIDXpress;
 using Microsoft.Win32;
@@ -61,10 +62,12 @@ public class CleanerTests : IDisposable
         string slab = Script("SLABUninstall.exe");
         Registry.LocalMachine.CreateSubKey(Uninstall + "SLABCOMM 1").SetValue("UninstallString", Path.Combine(_dir, "system32/slab.sh") + " /S /remove");
         Registry.LocalMachine.CreateSubKey(Uninstall32 + "BranoRen GT3X Bridge Controller").SetValue("UninstallString", slab);
+        Registry.LocalMachine.CreateSubKey(Uninstall32 + "AGVCCOMM").SetValue("UninstallString", Script("agvc.sh"));
         Registry.LocalMachine.CreateSubKey(Uninstall + "Other Program").SetValue("UninstallString", Script("other.sh") + " /S");
         Registry.LocalMachine.CreateSubKey(Drivers + @"CP210x VCP\6.1");
         ListAs(Uninstall, "SLABCOMM 1");
         ListAs(Uninstall32, "BranoRen GT3X Bridge Controller");
+        ListAs(Uninstall32, "AGVCCOMM");
         ListAs(Drivers, "USBXpress", true);
         RegistryKey oldSettings = Registry.CurrentUser.CreateSubKey(@"Software\BranoRen\ActiTray");
         oldSettings.SetValue("Folder", "old");
@@ -81,7 +84,10 @@ public class CleanerTests : IDisposable
         Assert.Equal(1, Registry.LocalMachine.OpenSubKey(Drivers + @"CP210x VCP\6.1").GetValue("QuietUninstallMode"));
         Assert.Equal(new[] { "cp210x vcp", "USBXpress" }, Registry.LocalMachine.OpenSubKey(Drivers).GetSubKeyNames());
         Assert.False(File.Exists(RegistryFolder(Drivers) + "USBXpress/4.0/values.xml"));
-        Assert.Equal(new[] { "slab.sh /S /remove", "SLABUninstall.exe -quiet" }, File.ReadAllLines(Path.Combine(_dir, "ran")));
+        string[] ran = File.ReadAllLines(Path.Combine(_dir, "ran"));
+        Assert.Equal("slab.sh /S /remove", ran[0]);
+        // Mono lists a key's subkeys in no set order.
+        Assert.Equal(new[] { "SLABUninstall.exe -quiet", "agvc.sh " }, ran.Skip(1).OrderBy(line => line, StringComparer.Ordinal));
     }
 
     [Fact]
@@ -108,9 +114,9 @@ public class CleanerTests : IDisposable
 
     public void Dispose()
     {
-        Sh("rm -rf '" + RegistryFolder(Uninstall) + "SLABCOMM 1' '" + RegistryFolder(Uninstall32) + "BranoRen GT3X Bridge Controller' '" +
+        Sh("rm -rf '" + RegistryFolder(Uninstall) + "SLABCOMM 1' '" + RegistryFolder(Uninstall32) + "BranoRen GT3X Bridge Controller' '" + RegistryFolder(Uninstall32) + "AGVCCOMM' '" +
             RegistryFolder(Drivers) + "USBXpress'");
-        foreach (string key in new[] { Uninstall + "SLABCOMM 1", Uninstall32 + "BranoRen GT3X Bridge Controller", Uninstall + "Other Program", @"SOFTWARE\Silicon Laboratories, Inc.", SerialComm })
+        foreach (string key in new[] { Uninstall + "SLABCOMM 1", Uninstall32 + "BranoRen GT3X Bridge Controller", Uninstall32 + "AGVCCOMM", Uninstall + "Other Program", @"SOFTWARE\Silicon Laboratories, Inc.", SerialComm })
         {
             Registry.LocalMachine.DeleteSubKeyTree(key, false);
         }

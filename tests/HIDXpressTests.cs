@@ -67,7 +67,7 @@ public class HIDXpressTests : IDisposable
     }
 
     [Fact]
-    public void UnknownParameterIsAnsweredInvalidId()
+    public void RejectedRequestsAndValuesGiveTheDevicesStatus()
     {
         HIDXpressDevice device = TheDevice();
         object result;
@@ -75,15 +75,19 @@ public class HIDXpressTests : IDisposable
         Assert.Equal(HIDXpressResult.INVALID_ID, device.HIDRead(99, out result, out type));
         Assert.Null(result);
         Assert.Equal(HIDXpressResult.INVALID_ID, device.HIDWrite(99, null));
+        // The device's string ends at the first zero byte, so the CRC sent after the whole value
+        // doesn't match.
+        Assert.Equal(HIDXpressResult.BAD_CRC, device.HIDWrite(NeoParameters.SUBJECT_NAME, "Jane\0Doe"));
         device.Close();
     }
 
     [Fact]
-    public void WriteToUnpluggedDeviceThrows()
+    public void WriteAndReadOnUnpluggedDeviceThrow()
     {
         HIDXpressDevice device = TheDevice();
         Directory.Delete(Path.Combine(_devices, "NEO1A01"));
         Assert.Contains("not connected", Assert.Throws<IOException>(() => device.HIDWrite(NeoParameters.SUBJECT_NAME, "x")).Message);
+        Assert.Throws<IOException>(() => device.Read());
         device.Close();
     }
 

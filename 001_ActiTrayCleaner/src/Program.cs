@@ -5,6 +5,7 @@ using Microsoft.Win32;
 using System.Windows.Forms;
 using System.Diagnostics;
 using System.IO;
+using System.Text.RegularExpressions;
 
 namespace ActiTrayCleaner
 {
@@ -40,17 +41,16 @@ namespace ActiTrayCleaner
             {
                 if (UninstallStrings[i].IndexOf("SLABUninstall.exe") == -1)
                 {
-                    // The executable path is taken as everything before the first space, so a path
-                    // containing spaces is cut short and then fails the File.Exists checks below;
-                    // a string with no space makes IndexOf return -1 and Substring throw, which is
-                    // not caught here.
-                    temp = UninstallStrings[i].Substring(0, UninstallStrings[i].IndexOf(" "));
-                    t2 = UninstallStrings[i].Substring(UninstallStrings[i].IndexOf(" ")+1);
+                    // The executable path ends at the closing quote of a quoted path, else at the
+                    // first space; a string with neither is all path.
+                    int end = UninstallStrings[i].StartsWith("\"") ? UninstallStrings[i].IndexOf("\"", 1) : UninstallStrings[i].IndexOf(" ");
+                    temp = end == -1 ? UninstallStrings[i] : UninstallStrings[i].Substring(0, end).Trim('"');
+                    t2 = end == -1 ? "" : UninstallStrings[i].Substring(end + 1).TrimStart();
                     UninstallStrings[i] = temp;
-                    // The remainder is wrapped in quotes and passed as a single argument;
+                    // The remainder, if any, is wrapped in quotes and passed as a single argument;
                     // UninstallArguments must stay index-aligned with UninstallStrings, so exactly
                     // one entry is added per string in both branches.
-                    UninstallArguments.Add("\"" + t2 +"\"");
+                    UninstallArguments.Add(t2 == "" ? "" : "\"" + t2 +"\"");
                 }
                 else
                 {
@@ -94,6 +94,7 @@ namespace ActiTrayCleaner
                     {
                         FullQuietLocation.Add(s + @"\" + sub);
                     }
+                    Current.Close();
 
                     // This walks the whole accumulated FullQuietLocation list on every outer pass,
                     // so earlier keys are written again; OpenSubKey with write access needs
@@ -105,6 +106,7 @@ namespace ActiTrayCleaner
                         // QuietUninstallMode is set to 1 before the uninstallers run, so that
                         // their runs are silent.
                         Current2.SetValue("QuietUninstallMode", 1, RegistryValueKind.DWord);
+                        Current2.Close();
                     }
                 }
             }
@@ -129,15 +131,17 @@ namespace ActiTrayCleaner
                     // a 32-bit uninstaller may have been placed.
                     if (!File.Exists(UninstallStrings[i]))
                     {
-                        UninstallStrings[i] = UninstallStrings[i].Replace("system32", "SysWOW64");
+                        UninstallStrings[i] = Regex.Replace(UninstallStrings[i], "system32", "SysWOW64", RegexOptions.IgnoreCase);
                     }
 
                     if (File.Exists(UninstallStrings[i]))
                     {
-                        Process uninstall = Process.Start(UninstallStrings[i], UninstallArguments[i]);
-                        // Uninstallers run one at a time; each one is awaited before the next
-                        // starts.
-                        uninstall.WaitForExit();
+                        using (Process uninstall = Process.Start(UninstallStrings[i], UninstallArguments[i]))
+                        {
+                            // Uninstallers run one at a time; each one is awaited before the next
+                            // starts.
+                            uninstall.WaitForExit();
+                        }
                         // Set only when at least one uninstaller actually started, and that drives
                         // the reboot flag below.
                         _uninstalled = true;

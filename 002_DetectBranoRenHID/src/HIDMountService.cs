@@ -27,7 +27,7 @@ namespace DetectBranoRenHID
         /// <summary>
         /// This DLL must sit beside the executable. OnStart refuses to start without it.
         /// </summary>
-        [DllImport("NeoHidToVolumeGuid.dll")]
+        [DllImport("NeoHidToVolumeGuid.dll", SetLastError=true)]
         static extern bool NeoHidToVolumeGuid(string HIDPath, StringBuilder volumeGuid);
         #endregion
 
@@ -100,15 +100,12 @@ namespace DetectBranoRenHID
                 return;
             }
             // The timer first fires after 1 s and then every 1 s. Callbacks run on pool threads
-            // and are not serialized.
+            // and may overlap; their scans take turns under the device lock.
             _tmrCheckDevices = new Timer(o =>
             {
                 // set up the folder we'll be mounting the devices at
                 if (_needFileSystemInit)
                 {
-                    // This is cleared before the try, so setup is attempted once even if it
-                    // throws.
-                    _needFileSystemInit = false;
                     try
                     {
                         string mountFolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
@@ -128,6 +125,9 @@ namespace DetectBranoRenHID
                             Directory.CreateDirectory(_personalFolder);
                         }
                         WriteToEventLog("Using mount path: \"" + _personalFolder + "\"");
+                        // Cleared only once setup succeeds, so a failed setup is tried again on
+                        // the next tick.
+                        _needFileSystemInit = false;
                     }
                     catch (Exception ex)
                     {
@@ -143,7 +143,10 @@ namespace DetectBranoRenHID
                 try
                 {
                     // A failed scan is logged, and the next tick scans again.
-                    CheckDevices();
+                    lock (_deviceLock)
+                    {
+                        CheckDevices();
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -161,10 +164,10 @@ namespace DetectBranoRenHID
 
             try
             {
-                var keys = _devices.Keys;
-                if (keys.Any())
+                lock (_deviceLock)
                 {
-                    lock (_deviceLock)
+                    var keys = _devices.Keys;
+                    if (keys.Any())
                     {
                         foreach (var key in keys.ToArray())
                         {
@@ -270,8 +273,12 @@ namespace DetectBranoRenHID
             string path = (string)Path;
             StringBuilder volumeGuid = new StringBuilder(260);
 
-            while (_devices.ContainsKey(path))
-            {                
+            while (true)
+            {
+                lock (_deviceLock)
+                {
+                    if (!_devices.ContainsKey(path)) { break; }
+                }
                 if (NeoHidToVolumeGuid(path, volumeGuid))
                 {
                     string completeUid = volumeGuid.ToString();

@@ -249,13 +249,15 @@ namespace HIDXpress
 						break;
 				}
 
-				m_device.WriteFramed(temp);
+				if (!m_device.WriteFramed(temp))
+				{
+					throw new IOException("HID Write Failed: Unable to write to the HID Device");
+				}
 
-                // The reply to the framed value is checked at byte 0, not byte 1 as for the
-                // request.
+                // The reply to the framed value carries its status at byte 1, as for the request.
                 retBuffer = m_device.Read();
 
-				return (retBuffer[0]);
+				return (retBuffer[1]);
 			}
 
             return (retBuffer[1]);
@@ -500,8 +502,8 @@ namespace HIDXpress
         }
 
         /// <summary>
-        /// Always returns a fresh 65-byte buffer. If the read fails, it comes back zero-filled, and
-        /// zeros in bytes 0 and 1 look like success.
+        /// Returns a fresh 65-byte buffer. A read that fails or gets no report in time throws an
+        /// IOException.
         /// </summary>
         public byte[] Read()
 		{
@@ -509,6 +511,8 @@ namespace HIDXpress
 			bool IsPending = false, IsCommFail = false;
 			byte[] InputReportBuffer = new byte[65];
 			Read.Read(Handle, ReadHandle, WriteHandle, ref IsPending, ref InputReportBuffer, ref IsCommFail);
+			if (IsPending || IsCommFail)
+				throw new IOException("HID Read Failed: Unable to read from the HID Device");
 			return InputReportBuffer;
 		}
 	}

@@ -57,8 +57,10 @@ namespace HIDXpress
         /// </summary>
         public static void ClearDevices()
         {
-            // Clears the table without taking the lock that _RefreshDevices holds.
-            _devices.Clear();
+            lock (_devices)
+            {
+                _devices.Clear();
+            }
         }
 
         /// <summary>
@@ -156,9 +158,9 @@ namespace HIDXpress
                     {
                         HIDXpressDevice device = new HIDXpressDevice();
                         device.Path = holder.Path;
-                        // This handle comes from the enumerator and is already disposed by the
-                        // time the loop moves to the next device.
-                        device.Handle = holder.Handle;
+                        // The enumerator disposes its handle when the loop moves on, so the
+                        // device gets its own.
+                        device.Handle = FileIO.CreateFile(device.Path, 0, 3, System.IntPtr.Zero, 3, FILE_FLAG_OVERLAPPED, 0);
 
                         // get volume path and store in device
                         StringBuilder volumepath = new StringBuilder(260);
