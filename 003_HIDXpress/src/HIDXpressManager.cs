@@ -158,15 +158,16 @@ namespace HIDXpress
                     {
                         HIDXpressDevice device = new HIDXpressDevice();
                         device.Path = holder.Path;
-                        // The enumerator disposes its handle when the loop moves on, so the
-                        // device gets its own.
-                        device.Handle = FileIO.CreateFile(device.Path, 0, 3, System.IntPtr.Zero, 3, FILE_FLAG_OVERLAPPED, 0);
 
                         // get volume path and store in device
                         StringBuilder volumepath = new StringBuilder(260);
                         if (NeoHidToVolumeGuid(device.Path, volumepath))
                         {
                             device.VolumePath = volumepath.ToString();
+
+                            // The enumerator disposes its handle when the loop moves on, so the
+                            // kept device gets its own.
+                            device.Handle = FileIO.CreateFile(device.Path, 0, 3, System.IntPtr.Zero, 3, FILE_FLAG_OVERLAPPED, 0);
 
                             // re-open the handle or else overlapped communication fails on Win7/64-bit
                             device.ReadHandle = FileIO.CreateFile(device.Path, 0x80000000, 3, System.IntPtr.Zero, 3, FILE_FLAG_OVERLAPPED, 0);
