@@ -35,8 +35,8 @@ namespace ActiTrayCleaner
             UninstallKey32 = UninstallKey32.OpenSubKey(@"SOFTWARE\Wow6432Node\Microsoft\Windows\CurrentVersion\Uninstall");
             GetUninstallStrings(UninstallKey32);
 
-            string temp = "";
-            string t2 = "";
+            string path = "";
+            string arguments = "";
             for (int i = 0; i < UninstallStrings.Count(); i++)
             {
                 if (UninstallStrings[i].IndexOf("SLABUninstall.exe") == -1)
@@ -44,13 +44,13 @@ namespace ActiTrayCleaner
                     // The executable path ends at the closing quote of a quoted path, else at the
                     // first space; a string with neither is all path.
                     int end = UninstallStrings[i].StartsWith("\"") ? UninstallStrings[i].IndexOf("\"", 1) : UninstallStrings[i].IndexOf(" ");
-                    temp = end == -1 ? UninstallStrings[i] : UninstallStrings[i].Substring(0, end).Trim('"');
-                    t2 = end == -1 ? "" : UninstallStrings[i].Substring(end + 1).TrimStart();
-                    UninstallStrings[i] = temp;
+                    path = end == -1 ? UninstallStrings[i] : UninstallStrings[i].Substring(0, end).Trim('"');
+                    arguments = end == -1 ? "" : UninstallStrings[i].Substring(end + 1).TrimStart();
+                    UninstallStrings[i] = path;
                     // The remainder, if any, is wrapped in quotes and passed as a single argument;
                     // UninstallArguments must stay index-aligned with UninstallStrings, so exactly
                     // one entry is added per string in both branches.
-                    UninstallArguments.Add(t2 == "" ? "" : "\"" + t2 +"\"");
+                    UninstallArguments.Add(arguments == "" ? "" : "\"" + arguments +"\"");
                 }
                 else
                 {
@@ -86,8 +86,7 @@ namespace ActiTrayCleaner
 
             foreach (string s in DriverRegistryLocation)
             {
-                RegistryKey Current = Registry.LocalMachine;
-                Current = Current.OpenSubKey(s);
+                RegistryKey Current = Registry.LocalMachine.OpenSubKey(s);
                 if (Current != null)
                 {
                     foreach (String sub in Current.GetSubKeyNames())
@@ -101,8 +100,7 @@ namespace ActiTrayCleaner
                     // administrator rights, and a null result here throws out of Main.
                     foreach (string current in FullQuietLocation)
                     {
-                        RegistryKey Current2 = Registry.LocalMachine;
-                        Current2 = Current2.OpenSubKey(current, true);
+                        RegistryKey Current2 = Registry.LocalMachine.OpenSubKey(current, true);
                         // QuietUninstallMode is set to 1 before the uninstallers run, so that
                         // their runs are silent.
                         Current2.SetValue("QuietUninstallMode", 1, RegistryValueKind.DWord);
@@ -178,16 +176,15 @@ namespace ActiTrayCleaner
         {
             if (OurKey != null)
             {
-                foreach (string isbn in OurKey.GetSubKeyNames())
+                foreach (string subKeyName in OurKey.GetSubKeyNames())
                 {
                     // Subkey names are matched by substring against these fixed driver and bridge
                     // names.
-                    if ((isbn.IndexOf("SLABCOMM") != -1)||(isbn.IndexOf("AGVCCOMM") != -1)|| (isbn.IndexOf("BranoRen GT1M Bridge Controller") != -1) 
-                        || (isbn.IndexOf("BranoRen GT3X Bridge Controller") != -1)
-                        || (isbn.IndexOf("BranoRen ActiTrainer Bridge Controller") != -1))
+                    if ((subKeyName.IndexOf("SLABCOMM") != -1)||(subKeyName.IndexOf("AGVCCOMM") != -1)|| (subKeyName.IndexOf("BranoRen GT1M Bridge Controller") != -1) 
+                        || (subKeyName.IndexOf("BranoRen GT3X Bridge Controller") != -1)
+                        || (subKeyName.IndexOf("BranoRen ActiTrainer Bridge Controller") != -1))
                     {
-                        RegistryKey Current = Registry.LocalMachine;
-                        Current = OurKey.OpenSubKey(isbn);
+                        RegistryKey Current = OurKey.OpenSubKey(subKeyName);
                         try
                         {
                             // Entries without an UninstallString make GetValue return null, and
