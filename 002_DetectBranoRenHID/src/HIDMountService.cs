@@ -220,10 +220,10 @@ namespace DetectBranoRenHID
             // hidXpress hides the real path Device class library from the public,
             // so all we get is the path list count as an indicator of whether or not
             // there was a change... 
-            var _before = _hidManager._paths.Count;
+            var before = _hidManager._paths.Count;
             _hidManager.FindDevicePaths();
 
-            if (_before != _hidManager._paths.Count){ Log("[F]ound " + _hidManager._paths.Count.ToString() + " devices. (diff from: " + _before.ToString() + ")"); }
+            if (before != _hidManager._paths.Count){ Log("[F]ound " + _hidManager._paths.Count.ToString() + " devices. (diff from: " + before.ToString() + ")"); }
 
             foreach (var path in _hidManager._paths.Where(x => !_devices.ContainsKey(x)))
             {
@@ -233,12 +233,11 @@ namespace DetectBranoRenHID
                     // AddDevice for the same path.
                     _devices.Add(path, string.Empty);
                 }
-                var threadPath = path;
                 ThreadPool.QueueUserWorkItem(x =>
                 {
                     try
                     {
-                        AddDevice(threadPath);
+                        AddDevice(path);
                     }
                     catch (Exception ex)
                     {
@@ -268,9 +267,8 @@ namespace DetectBranoRenHID
         /// Retries once a second until the mount succeeds, the folder is already in use, or the
         /// path leaves _devices.
         /// </summary>
-        private void AddDevice(object Path)
+        private void AddDevice(string path)
         {
-            string path = (string)Path;
             StringBuilder volumeGuid = new StringBuilder(260);
 
             while (true)
@@ -305,7 +303,7 @@ namespace DetectBranoRenHID
                     Log("[A]dding (attempt): " + completeUid);
                     // SetVolumeMountPoint requires the mount point to be an existing empty folder
                     // ending in a backslash.
-                    if (SetVolumeMountPoint(mountDrive + "\\", @completeUid))
+                    if (SetVolumeMountPoint(mountDrive + "\\", completeUid))
                     {
                         lock (_deviceLock)
                         {
@@ -367,10 +365,8 @@ namespace DetectBranoRenHID
         /// <summary>
         /// Takes the mount folder, not the HID path. Null or empty means nothing was mounted.
         /// </summary>
-        private void RemoveDevice(object p)
+        private void RemoveDevice(string path)
         {
-            if (p == null) { return; }
-            string path = (string)p;
             if (string.IsNullOrEmpty(path)) { return; }
 
             // Only the mount point is removed. The GUID folder stays and is reused on the next
