@@ -88,8 +88,6 @@ namespace HIDXpress
         /// </summary>
         public int HIDWrite(int parameter, object input)
 		{
-			HIDXpressDevice m_device = this;
-
             // Report buffers are 65 bytes: byte 0 is the HID report ID, left at zero, and the
             // payload starts at byte 1.
             byte[] buffer = new byte[65];
@@ -100,7 +98,7 @@ namespace HIDXpress
             // sees -1 and sends a NULL-typed value.
             if (parameter == -1)
             {
-                buffer[2] = 39;   // Device Firmware Update
+                buffer[2] = NeoParameters.DEVICE_FIRMWARE_UPDATE;
             }
             else
             {
@@ -110,7 +108,7 @@ namespace HIDXpress
             // with 0xF8, so the device can check the id.
             buffer[3] = (byte)(~(buffer[2]));
 
-            if (!m_device.Write(buffer))
+            if (!Write(buffer))
 			{
 				throw new IOException("HID Write Failed: Unable to write to the HID Device");
 			}
@@ -118,7 +116,7 @@ namespace HIDXpress
 			// Gives the device time to answer before the acknowledgement is read.
 			System.Threading.Thread.Sleep(10);
 
-            byte[] retBuffer = m_device.Read();
+            byte[] retBuffer = Read();
 
 			// A zero in byte 1 means the device accepted the request, so the value frame is sent;
 			// any other value is returned as the error code.
@@ -162,10 +160,10 @@ namespace HIDXpress
                             // ASCII encoding replaces non-ASCII characters with '?'. The array is
                             // one byte longer than type plus text, and that last zero byte ends
                             // the string on the device.
-                            byte[] utf8temp = Encoding.ASCII.GetBytes((string)input);
-                        temp = new byte[2 + utf8temp.Length];
+                            byte[] asciiText = Encoding.ASCII.GetBytes((string)input);
+                        temp = new byte[2 + asciiText.Length];
                         temp[0] = HIDXpressType.CSTRING;
-                        Buffer.BlockCopy(utf8temp, 0, temp, 1, utf8temp.Length);
+                        Buffer.BlockCopy(asciiText, 0, temp, 1, asciiText.Length);
                         break;
 
 					case NeoParameters.CURRENT_DATETIME:
@@ -249,13 +247,13 @@ namespace HIDXpress
 						break;
 				}
 
-				if (!m_device.WriteFramed(temp))
+				if (!WriteFramed(temp))
 				{
 					throw new IOException("HID Write Failed: Unable to write to the HID Device");
 				}
 
                 // The reply to the framed value carries its status at byte 1, as for the request.
-                retBuffer = m_device.Read();
+                retBuffer = Read();
 
 				return (retBuffer[1]);
 			}
@@ -269,8 +267,8 @@ namespace HIDXpress
 		/// </summary>
 		public bool Write (byte[] Buffer)
 		{
-			Hid.OutputReportViaInterruptTransfer Write = new Hid.OutputReportViaInterruptTransfer();
-			if (!Write.Write(Buffer, WriteHandle)) {
+			Hid.OutputReportViaInterruptTransfer outputReport = new Hid.OutputReportViaInterruptTransfer();
+			if (!outputReport.Write(Buffer, WriteHandle)) {
 				int err = Marshal.GetLastWin32Error();
 				if (ERROR_IO_PENDING == err)	// (uint)997) Overlapped I/O is still in progress
 					throw new IOException("HID Write Failed: Write is pending completion asynchronously. (" + err.ToString() + " 0x" + err.ToString("X") + ")");
@@ -306,9 +304,8 @@ namespace HIDXpress
 			int CRC = _crc.ComputeChecksum(Buffer);
             temp[Buffer.Length + 1] = (byte)(CRC / 256);
             temp[Buffer.Length + 2] = (byte)(CRC % 256);
-            Hid.OutputReportViaInterruptTransfer Write = new Hid.OutputReportViaInterruptTransfer();
-            bool retValue = Write.Write(temp, WriteHandle);
-            return (retValue);
+            Hid.OutputReportViaInterruptTransfer outputReport = new Hid.OutputReportViaInterruptTransfer();
+            return outputReport.Write(temp, WriteHandle);
         }
 		
 		//OUT msgDataBuf.dataBufUnion [0] = NAK or Response code  (HIDXpressResult)
@@ -319,14 +316,12 @@ namespace HIDXpress
 			result = null;
 			type = -1;
 
-            HIDXpressDevice m_device = this;
-
             byte[] buffer = new byte[65];
 			buffer[1] = 0x3F;
             buffer[2] = (byte)(parameter);
             buffer[3] = (byte)(~(buffer[2]));
 
-            if (!m_device.Write(buffer))
+            if (!Write(buffer))
 			{
 				throw new IOException("Unable to write to the HID Device!");
 			}
@@ -337,7 +332,7 @@ namespace HIDXpress
             // Read never returns null, so this loop runs exactly once.
             while (retBuffer == null)
             {
-                retBuffer = m_device.Read();
+                retBuffer = Read();
                 System.Threading.Thread.Sleep(10);
             }
 
@@ -346,7 +341,7 @@ namespace HIDXpress
 			switch (error)
 			{
 				case HIDXpressResult.OK:
-					switch ((retBuffer[2]))
+					switch (retBuffer[2])
 					{
 						case HIDXpressType.NULL:
 							type = HIDXpressType.NULL;
@@ -354,58 +349,58 @@ namespace HIDXpress
 
 						case HIDXpressType.U8:
 							type = HIDXpressType.U8;
-							int u8_result = (int)(retBuffer[3]);
-							result = (object)u8_result;
+							int u8_result = retBuffer[3];
+							result = u8_result;
 							break;
 						case HIDXpressType.I8:
 							type = HIDXpressType.I8;
-							int i8_result = (int)(retBuffer[3]);
+							int i8_result = retBuffer[3];
 							// Turns an unsigned byte into a signed value: 200 becomes -56.
 							if (i8_result > 127)
 							{
 								i8_result -= 256;
 							}
-							result = (object)i8_result;
+							result = i8_result;
 							break;
 
 						case HIDXpressType.U16:
 							type = HIDXpressType.U16;
 							// Little-endian: bytes 0x34 0x12 give 0x1234 (4660).
-							int u16_result = (int)((retBuffer[3]) + retBuffer[4] * 256);
-							result = (object)u16_result;
+							int u16_result = retBuffer[3] + retBuffer[4] * 256;
+							result = u16_result;
 							break;
 						case HIDXpressType.I16:
 							type = HIDXpressType.I16;
 
 							int i16_result = BitConverter.ToInt16(retBuffer, 3);
-							result = (object)i16_result;
+							result = i16_result;
 							break;
 						case HIDXpressType.U32:
 							type = HIDXpressType.U32;
 
 							// Widened to long, so the caller must unbox the result as long, not
 							// int.
-							long u32_result = (long)BitConverter.ToUInt32(retBuffer, 3);
-							result = (object)u32_result;
+							long u32_result = BitConverter.ToUInt32(retBuffer, 3);
+							result = u32_result;
 							break;
 						case HIDXpressType.I32:
 							type = HIDXpressType.I32;
 
-							Int32 i32_result = (Int32)BitConverter.ToInt32(retBuffer, 3);
-							result = (object)i32_result;
+							Int32 i32_result = BitConverter.ToInt32(retBuffer, 3);
+							result = i32_result;
 							break;
 
 						case HIDXpressType.U64:
 							type = HIDXpressType.U64;
 
-							ulong u64_result = (ulong)BitConverter.ToUInt64(retBuffer, 3);
-							result = (object)u64_result;
+							ulong u64_result = BitConverter.ToUInt64(retBuffer, 3);
+							result = u64_result;
 							break;
 						case HIDXpressType.I64:
 							type = HIDXpressType.I64;
 
-							Int64 i64_result = (Int64)BitConverter.ToInt64(retBuffer, 3);
-							result = (object)i64_result;
+							Int64 i64_result = BitConverter.ToInt64(retBuffer, 3);
+							result = i64_result;
 							break;
 
 						case HIDXpressType.CSTRING:
@@ -416,7 +411,7 @@ namespace HIDXpress
 							// before the end of the buffer throws IndexOutOfRangeException.
 							while (retBuffer[loc] != '\0')
 							{
-								result = (string)result + char.ConvertFromUtf32((int)(Convert.ToInt16(retBuffer[loc])));
+								result = (string)result + char.ConvertFromUtf32(retBuffer[loc]);
 								loc++;
 							}
 							break;
@@ -427,8 +422,8 @@ namespace HIDXpress
 						case HIDXpressType.ENUM:
 							type = HIDXpressType.ENUM;
 							// The enum value is read as two bytes, little-endian.
-							int enum_result = (int)((retBuffer[3]) + retBuffer[4] * 256);
-							result = (object)enum_result;
+							int enum_result = retBuffer[3] + retBuffer[4] * 256;
+							result = enum_result;
 							break;
 
 						case HIDXpressType.BOOL:
@@ -437,7 +432,7 @@ namespace HIDXpress
 							// Only the value 1 counts as true; any other nonzero byte gives false.
 							if (1 == retBuffer[3])
 								boolval = true;
-							result = (object)boolval;
+							result = boolval;
 							break;
 
 						case HIDXpressType.DATETIME:
@@ -507,10 +502,10 @@ namespace HIDXpress
         /// </summary>
         public byte[] Read()
 		{
-			Hid.InputReportViaInterruptTransfer Read = new Hid.InputReportViaInterruptTransfer();
+			Hid.InputReportViaInterruptTransfer inputReport = new Hid.InputReportViaInterruptTransfer();
 			bool IsPending = false, IsCommFail = false;
 			byte[] InputReportBuffer = new byte[65];
-			Read.Read(Handle, ReadHandle, WriteHandle, ref IsPending, ref InputReportBuffer, ref IsCommFail);
+			inputReport.Read(Handle, ReadHandle, WriteHandle, ref IsPending, ref InputReportBuffer, ref IsCommFail);
 			if (IsPending || IsCommFail)
 				throw new IOException("HID Read Failed: Unable to read from the HID Device");
 			return InputReportBuffer;
